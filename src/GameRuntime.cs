@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using StargateExpedition;
 
 sealed class GameRuntime {
     public const string Version = "1.20.1-forge-47.4.26";

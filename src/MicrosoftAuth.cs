@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using StargateExpedition;
 
 sealed class MicrosoftAuth
 {

@@ -52,7 +52,7 @@ internal static class Data
         string fullRoot = Path.GetFullPath(root);
         string full = Path.GetFullPath(Path.Combine(root,
             relative.Replace('/', Path.DirectorySeparatorChar)));
-        if (!full.StartsWith(fullRoot.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!full.StartsWith(fullRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new Exception("Chemin de fichier invalide.");
         return full;
     }

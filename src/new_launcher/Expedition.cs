@@ -264,6 +264,7 @@ internal sealed class Expedition : Window {
             group.Figures.Add(figure); group.Transform = new RotateTransform(i * 40, 265, 265); inner.Children.Add(group);
         }
         var top = new Image { Width = 530, Height = 530, Source = source, Stretch = Stretch.Uniform, Clip = inner }; gate.Children.Add(top);
+        foreach (PathGeometry g in inner.Children) { var c = new Polygon { Points = new PointCollection(g.Figures[0].Segments.Cast<LineSegment>().Select(l => l.Point).Prepend(g.Figures[0].StartPoint)), Fill = Brush("#FFAD5A"), RenderTransform = g.Transform }; gate.Children.Add(c); chevrons.Add(c); }
     }
     void Ring(double offset, double size, Brush fill, Brush stroke, double thickness) {
         var ellipse = new Ellipse { Width = size, Height = size, Fill = fill, Stroke = stroke, StrokeThickness = thickness };

@@ -17,13 +17,16 @@ internal static class AutomaticProfileTests
         var modrinthSettings = Path.Combine(Data.Root, "modrinth-settings");
         Directory.CreateDirectory(modrinthSettings);
         Environment.SetEnvironmentVariable("THESEUS_CONFIG_DIR", modrinthSettings);
+        IntPtr db; ModrinthLocation.sqlite3_open_v2(ModrinthLocation.Utf8(Path.Combine(modrinthSettings, "app.db")), out db, 6, IntPtr.Zero);
+        ModrinthLocation.sqlite3_exec(db, ModrinthLocation.Utf8("CREATE TABLE IF NOT EXISTS settings (custom_dir TEXT); DELETE FROM settings; INSERT INTO settings VALUES ('" + customDir.Replace("'", "''") + "')"), IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+        ModrinthLocation.sqlite3_close(db);
         if (ModrinthLocation.ReadCustomDir(Path.Combine(modrinthSettings, "app.db")) != customDir)
             throw new Exception("Lecture du dossier Modrinth personnalisé incorrecte.");
 
         var moved = Path.GetFullPath(Path.Combine(customDir, "profiles/Stable Stargate Profile"));
         Directory.CreateDirectory(moved);
         Data.Write(Path.Combine(moved, ".stargate-expedition.json"), new {
-            id = "stargate-expedition", minecraft = "1.20.1", loader = "47.4.26"});
+            packId = "stargate-expedition", minecraft = "1.20.1", forge = "47.4.26"});
         Data.Write(Path.Combine(Data.Root, "settings.json"), new {
             memoryGB = 7, serverAddress = "play.server.example",
             animate = false, selectedLauncher = "Modrinth",
