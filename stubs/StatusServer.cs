@@ -59,7 +59,8 @@ internal sealed class StatusServer : IDisposable
                     var handshake = ReadPacket(network);
                     if (ReadVarInt(handshake) != 0) continue;
                     ReadVarInt(handshake);                                       // protocol
-                    handshake.Position += ReadVarInt(handshake) + 2;             // address, port
+                    int address = ReadVarInt(handshake);
+                    handshake.Position += address + 2;                           // address, port
                     if (ReadVarInt(handshake) != 1 || ReadVarInt(ReadPacket(network)) != 0) continue;
                     byte[] json = Encoding.UTF8.GetBytes("{\"version\":{\"name\":\"1.20.1\",\"protocol\":763},\"players\":{\"online\":"
                         + online + ",\"max\":" + max + "},\"description\":{\"text\":\"Stargate Expedition\"}}");

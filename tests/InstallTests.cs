@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 // Install / repair the pack, verify its mods, prepare the game files.
 public class InstallTests
 {
     [Fact]
-    public void InstallPackPlacesTheModsBacksUpStrayJarsAndPreparesTheGame()
+    public async Task InstallPackPlacesTheModsBacksUpStrayJarsAndPreparesTheGame()
     {
         TestFiles.NewRoot(); TestFiles.Game();
         var hashes = TestFiles.Pack("gates.jar", "rockets.jar");
@@ -16,7 +17,7 @@ public class InstallTests
         File.WriteAllText(Path.Combine(Data.Game, "mods", "stray.jar"), "old");
         var lines = new List<string>();
 
-        new GameRuntime().InstallPack(line => { lock (lines) lines.Add(line); }).GetAwaiter().GetResult();
+        await new GameRuntime().InstallPack(line => { lock (lines) lines.Add(line); });
 
         foreach (var mod in hashes) Assert.Equal(mod.Value, Data.Hash(Path.Combine(Data.Game, "mods", mod.Key), "SHA256"));
         Assert.False(File.Exists(Path.Combine(Data.Game, "mods", "stray.jar")));
@@ -29,13 +30,13 @@ public class InstallTests
     }
 
     [Fact]
-    public void InstallPackStopsWithTheEngineMessageWhenABundledJarIsNotThePacks()
+    public async Task InstallPackStopsWithTheEngineMessageWhenABundledJarIsNotThePacks()
     {
         TestFiles.NewRoot(); TestFiles.Game();
         TestFiles.Pack("gates.jar");
         File.AppendAllText(Path.Combine(Data.Bundle, "mods", "gates.jar"), "altered");
 
-        var error = Assert.ThrowsAny<Exception>(() => new GameRuntime().InstallPack(_ => { }).GetAwaiter().GetResult());
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => new GameRuntime().InstallPack(_ => { }));
 
         Assert.Equal("Le fichier du mod Mod gates ne correspond pas au pack. Réinstalle le launcher.", error.Message);
         Assert.False(File.Exists(Path.Combine(Data.Root, "installed.json")));
@@ -63,12 +64,12 @@ public class InstallTests
     }
 
     [Fact]
-    public void PrepareAsksForARepairWhenALibraryWithoutSourceIsAbsent()
+    public async Task PrepareAsksForARepairWhenALibraryWithoutSourceIsAbsent()
     {
         TestFiles.NewRoot(); TestFiles.Game();
         File.Delete(Path.Combine(Data.Game, "libraries", "net/minecraftforge/forge/1.20.1-47.4.26/forge-1.20.1-47.4.26-client.jar"));
 
-        var error = Assert.ThrowsAny<Exception>(() => new GameRuntime().Prepare(_ => { }).GetAwaiter().GetResult());
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => new GameRuntime().Prepare(_ => { }));
 
         Assert.Equal("Bibliothèque Forge absente. Relance Installer / réparer.", error.Message);
     }
