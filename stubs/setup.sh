@@ -13,7 +13,7 @@ mkdir -p "$bin/WindowsPowerShell/v1.0"
 ln -sf "$tools/pwsh" "$bin/WindowsPowerShell/v1.0/powershell.exe"
 # ModrinthLocation's DllImport("winsqlite3.dll") reaches libwinsqlite3.so on the library path.
 if ! ldconfig -p | grep -q 'libsqlite3.so.0 '; then
-  apt-get install -y -qq libsqlite3-0 >/dev/null
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq libsqlite3-0 >/dev/null
 fi
 lib=$(ldconfig -p | awk '/libsqlite3.so.0 / { print $NF; exit }')
 ln -sf "$lib" "$(dirname "$lib")/libwinsqlite3.so"
