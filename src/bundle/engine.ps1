@@ -112,8 +112,9 @@ switch ($Action) {
             if (-not (Test-Path -LiteralPath $profiles)) { Save-Json $profiles @{ profiles = @{} } }
             $console = Join-Path (Split-Path $java) 'java.exe'
             if (-not (Test-Path -LiteralPath $console)) { $console = $java }
-            & $console -jar $installer --installClient $Game | Out-Null
-            if ($LASTEXITCODE -ne 0 -or -not (Test-Path -LiteralPath $forgeJson)) { Fail "L’installation de Forge a échoué. Relance Installer / réparer." }
+            $run = Start-Process -FilePath $console -ArgumentList "-jar `"$installer`" --installClient `"$Game`"" -Wait -PassThru -NoNewWindow `
+                -RedirectStandardOutput (Join-Path $DataRoot 'forge-installer.log') -RedirectStandardError (Join-Path $DataRoot 'forge-installer-errors.log')
+            if ($run.ExitCode -ne 0 -or -not (Test-Path -LiteralPath $forgeJson)) { Fail "L’installation de Forge a échoué. Relance Installer / réparer." }
             Remove-Item -LiteralPath $installer -Force
         }
         Say 'Installation des mods du pack…'
@@ -139,7 +140,7 @@ switch ($Action) {
         $profilesFile = Join-Path $official 'launcher_profiles.json'
         $data = if (Test-Path -LiteralPath $profilesFile) { Read-Json $profilesFile } else { New-Object PSObject }
         if (-not $data.profiles) { $data | Add-Member -Force -NotePropertyName profiles -NotePropertyValue (New-Object PSObject) }
-        $now = (Get-Date).ToUniversalTime().ToString('yyyy-MM-ddTHH:mm:ss.fffZ')
+        $now = (Get-Date).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'")
         $data.profiles | Add-Member -Force -NotePropertyName 'stargate-expedition' -NotePropertyValue ([ordered]@{
             name = 'Stargate Expedition'; type = 'custom'; icon = 'Furnace'; created = $now; lastUsed = $now
             lastVersionId = $ForgeVersion; gameDir = $Game; javaDir = $java; javaArgs = "-Xmx${memory}G -XX:+UseG1GC" })
