@@ -61,4 +61,17 @@ public class ProfileTests
             Assert.Equal(zip.GetEntry("overrides/mods/gates.jar").Length, new FileInfo(Path.Combine(Data.Bundle, "mods", "gates.jar")).Length);
         }
     }
+
+    [Fact]
+    public void TheBundledCurseForgeProfileHoldsTheManifestAndTheMarker()
+    {
+        using (var zip = ZipFile.OpenRead(Path.Combine(Data.Bundle, "profiles/Stargate-Expedition-0.6.2-curseforge.zip"))) {
+            var manifest = Data.Json.DeserializeObject(new StreamReader(zip.GetEntry("manifest.json").Open()).ReadToEnd());
+            Assert.Equal("forge-47.4.26", Data.Str(Data.Arr(Data.Get(Data.Get(manifest, "minecraft"), "modLoaders"))[0], "id"));
+            Assert.Equal("overrides", Data.Str(manifest, "overrides"));
+            var marker = Data.Json.DeserializeObject(new StreamReader(zip.GetEntry("overrides/.stargate-expedition.json").Open()).ReadToEnd());
+            Assert.Equal("stargate-expedition", Data.Str(marker, "packId"));
+            Assert.Equal("47.4.26", Data.Str(marker, "forge"));
+        }
+    }
 }
