@@ -7,11 +7,10 @@ using System.Threading.Tasks;
 // The official Minecraft Launcher: where it is, and the engine actions that prepare its profile.
 internal static class OfficialLauncher
 {
-    static string SettingsPath { get { return Path.Combine(Data.Root, "settings.json"); } }
-
     public static string Find()
     {
-        string saved = File.Exists(SettingsPath) ? Data.Str(Data.Read(SettingsPath), "launcherPath") : "";
+        string settings = Path.Combine(Data.Root, "settings.json");
+        string saved = File.Exists(settings) ? Data.Str(Data.Read(settings), "launcherPath") : "";
         if (saved != "" && File.Exists(saved)) return saved;
         foreach (string path in new[] {
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Minecraft Launcher", "MinecraftLauncher.exe"),
@@ -21,9 +20,10 @@ internal static class OfficialLauncher
     }
     public static void SavePath(string path)
     {
-        var data = File.Exists(SettingsPath) ? Data.Read(SettingsPath) : Data.Map(null);
+        string settings = Path.Combine(Data.Root, "settings.json");
+        var data = File.Exists(settings) ? Data.Read(settings) : Data.Map(null);
         data["launcherPath"] = path;
-        Data.Write(SettingsPath, data);
+        Data.Write(settings, data);
     }
     public static void Open(string path)
     { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
