@@ -108,8 +108,7 @@ internal sealed class Expedition : Window {
         if (ModrinthRoots().Count == 0)
             throw new Exception("Installe et ouvre Modrinth App une première fois.");
         Report("Confirme l’import du pack local dans Modrinth si demandé.");
-        var psi = new ProcessStartInfo(artifact) { UseShellExecute = true };
-        Process.Start(psi);
+        Process.Start(new ProcessStartInfo(artifact) { UseShellExecute = true });
         var deadline = DateTime.UtcNow.AddMinutes(15);
         while (DateTime.UtcNow < deadline) {
             await Task.Delay(2000);
@@ -124,7 +123,7 @@ internal sealed class Expedition : Window {
     }
     async Task CreateAutomaticProfile(string kind) {
         await Work(async () => {
-            var path = await EnsureExternal(kind);
+            await EnsureExternal(kind);
             OpenExternal(kind);
             Report("Profil " + kind + " synchronisé. Les prochaines mises à jour utiliseront ce même profil.");
         });
@@ -132,7 +131,7 @@ internal sealed class Expedition : Window {
     async Task PlayExternal(string kind) {
         await Work(async () => {
             settings.Save();
-            var path = await EnsureExternal(kind);
+            await EnsureExternal(kind);
             OpenExternal(kind);
             Report("Profil " + kind + " mis à jour. Lance Stargate Expedition dans " + kind + ".");
         });
@@ -228,11 +227,11 @@ internal sealed class Expedition : Window {
         Text(scene, "EXPEDITION", 91, 68, 92, 9, muted, FontWeights.SemiBold);
 
         Text(scene, "NAVIGATION", 28, 157, 160, 10, muted, FontWeights.SemiBold);
-        var b1 = Navigation("home", "ACCUEIL", "\uE80F", 187); b1.Click += (_,__) => { if (!busy) Home(); };
-        var b2 = Navigation("install", "INSTALLATION", "\uE896", 247); b2.Click += (_,__) => { if (!busy) Installation(); };
-        var b3 = Navigation("options", "RÉGLAGES", "\uE713", 307); b3.Click += (_,__) => { if (!busy) Options(); };
-        var b4 = Navigation("community", "COMMUNAUTÉ", "\uE716", 367); b4.Click += (_,__) => { if (!busy) Community(); };
-        var b5 = Navigation("profiles", "AUTRES LAUNCHERS", "\uE8F1", 427); b5.Click += (_,__) => { if (!busy) Profiles(); };
+        var home = Navigation("home", "ACCUEIL", "\uE80F", 187); home.Click += (_,__) => { if (!busy) Home(); };
+        var install = Navigation("install", "INSTALLATION", "\uE896", 247); install.Click += (_,__) => { if (!busy) Installation(); };
+        var options = Navigation("options", "RÉGLAGES", "\uE713", 307); options.Click += (_,__) => { if (!busy) Options(); };
+        var community = Navigation("community", "COMMUNAUTÉ", "\uE716", 367); community.Click += (_,__) => { if (!busy) Community(); };
+        var profiles = Navigation("profiles", "AUTRES LAUNCHERS", "\uE8F1", 427); profiles.Click += (_,__) => { if (!busy) Profiles(); };
         var atmosphere = Text(scene, "STARGATE\nCREATE\nEXPLORATION", 29, 532, 160, 13, muted, FontWeights.SemiBold); atmosphere.LineHeight = 27;
         Panel(scene, 22, 699, 174, 1, "#49638B");
         accountLabel = Text(scene, "VOYAGEUR", 29, 720, 160, 14, ink, FontWeights.SemiBold);
@@ -308,7 +307,7 @@ internal sealed class Expedition : Window {
         var lines = new[] { "Java 17 et Forge 47.4.26, préparés automatiquement.", "146 mods : portes, fusées, Create, animaux et constructions.", "Fichiers vérifiés. Mondes et captures conservés pendant la réparation." };
         for (int i=0;i<3;i++) { Panel(content, 0, 150 + i*88, 976, 74, "#112540", "#49638B", 12); Text(content, items[i], 22, 166+i*88, 900, 12, gold, FontWeights.SemiBold); Text(content, lines[i], 22, 190+i*88, 900, 13, muted); }
         var install = Button(content, "INSTALLER / RÉPARER LE PACK  →", 0, 438, 420, 55, true); install.Click += async (_,__) => await Install();
-        var verify = Button(content, "VÉRIFIER LES MODS", 438, 438, 253, 55); verify.Click += async (_,__) => { if (busy) return; await Work(async () => { await Task.Run((Action)runtime.VerifyMods); Report("Les 146 mods correspondent au pack."); }); };
+        var verify = Button(content, "VÉRIFIER LES MODS", 438, 438, 253, 55); verify.Click += async (_,__) => { if (busy) return; await Work(async () => { await Task.Run(runtime.VerifyMods); Report("Les 146 mods correspondent au pack."); }); };
         Text(content, "Les anciens mods sont retirés automatiquement et sauvegardés. Profils CurseForge et Modrinth : Autres launchers.", 0, 515, 970, 12, muted);
     }
     void Options() {
@@ -319,7 +318,7 @@ internal sealed class Expedition : Window {
         var server = new TextBox { Width = 620, Height = 38, Text = settings.Server, Background = Brush("#132330"), Foreground = ink, BorderBrush = Brush("#3F5868"), FontSize = 16, Padding = new Thickness(10, 7, 10, 7) }; At(content, server, 0, 180);
         Text(content, "Cette adresse sera utilisée lors du prochain lancement.", 0, 228, 970, 12, muted);
         Text(content, "MÉMOIRE DU JEU", 0, 286, 600, 11, gold, FontWeights.SemiBold);
-        var memory = new ComboBox { Width = 145, Height = 35, FontSize = 15, SelectedIndex = settings.Memory - 4 }; for (int i=4;i<=12;i++) memory.Items.Add(i+" Go"); memory.SelectedIndex = settings.Memory - 4; At(content, memory, 0, 316);
+        var memory = new ComboBox { Width = 145, Height = 35, FontSize = 15 }; for (int i=4;i<=12;i++) memory.Items.Add(i+" Go"); memory.SelectedIndex = settings.Memory - 4; At(content, memory, 0, 316);
         Text(content, "6 Go conseillés pour ce pack.", 166, 325, 600, 14, muted);
         var animate = new CheckBox { Content = "Animer l’horizon de la porte", IsChecked = settings.Animate, Foreground = ink, FontSize = 14 }; At(content, animate, 0, 386);
         var save = Button(content, "ENREGISTRER", 0, 437, 260, 47, true); save.Click += async (_,__) => { if (busy) return; try { settings.Server = server.Text.Trim(); settings.Memory = memory.SelectedIndex + 4; settings.Animate = animate.IsChecked == true; settings.Save(); if (settings.Animate) animation.Start(); else animation.Stop(); Report("Réglages enregistrés."); await RefreshStatus(); } catch (Exception ex) { settings = Settings.Load(); Notice("Réglages", ex.Message); } };
@@ -417,22 +416,21 @@ internal sealed class Expedition : Window {
             bool preview = args.Length > 0 && (args[0].StartsWith("--preview") || args[0] == "--gate-preview");
             // Preview windows are independent from the real single-instance lock.
             bool owned;
-            using (var app = new System.Threading.Mutex(true, preview ? "Local\\StargateExpeditionPreview-" + Guid.NewGuid().ToString("N") : "Local\\StargateExpeditionLauncherV2", out owned)) {
+            using (var instance = new System.Threading.Mutex(true, preview ? "Local\\StargateExpeditionPreview-" + Guid.NewGuid().ToString("N") : "Local\\StargateExpeditionLauncherV2", out owned)) {
             if (!owned) { MessageBox.Show("Le launcher est déjà ouvert.", "Stargate Expedition"); return; }
-            var app2 = new System.Windows.Application();
-            bool gatePreview = args.Length > 0 && (args[0].StartsWith("--preview") || args[0] == "--gate-preview");
-            var window = new Expedition(gatePreview);
-            if (gatePreview) {
+            var app = new System.Windows.Application();
+            var window = new Expedition(preview);
+            if (preview) {
                 if (args[0] == "--preview-installation") window.Installation();
                 if (args[0] == "--preview-options") window.Options();
                 if (args[0] == "--preview-community") window.Community();
                 if (args[0] == "--preview-profiles") window.Profiles();
-                window.Show(); window.Dispatcher.Invoke(() => {}, System.Windows.Threading.DispatcherPriority.Render);
+                window.Show(); window.Dispatcher.Invoke(() => {}, DispatcherPriority.Render);
                 if (args[0] == "--gate-preview") window.SaveGatePreview(args[1]); else window.SavePreview(args[1]);
                 window.Close();
                 return;
             }
-            app2.Run(window);
+            app.Run(window);
             }
         } catch (Exception ex) { var text = ex.Message; File.WriteAllText(Path.Combine(Data.Bundle, "launcher-error.txt"), text); if (args.Length == 0) MessageBox.Show(text, "Stargate Expedition"); Environment.ExitCode = 1; }
     }
@@ -482,7 +480,7 @@ internal sealed class Expedition : Window {
     async Task SyncProfile(string kind,bool choose) {
         if(busy) return;
         if(!choose){await CreateAutomaticProfile(kind);return;}
-        var config=Path.Combine(Data.Root,"external-profiles.json");
+        var config=ExternalState;
         var saved=File.Exists(config)?Data.Read(config):Data.Map(null);
         string key=kind.ToLowerInvariant(), path=Data.Str(saved,key);
         if(choose||string.IsNullOrEmpty(path)||!Directory.Exists(path)) {
