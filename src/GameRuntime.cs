@@ -41,7 +41,7 @@ sealed class GameRuntime {
         var psi = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell\\v1.0\\powershell.exe"),
             "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + WindowsQuote(engine) + " -Action Install -DataRoot " + WindowsQuote(Data.Root)) {
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            StandardOutputEncoding = System.Text.Encoding.UTF8, StandardErrorEncoding = System.Text.Encoding.UTF8, WorkingDirectory = Data.Bundle
+            StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8, WorkingDirectory = Data.Bundle
         };
         await Task.Run(() => {
             using (var p = new Process { StartInfo = psi }) {
@@ -57,7 +57,6 @@ sealed class GameRuntime {
     }
 
     public static bool Rule(object rule) {
-        Data.Str(rule, "action");
         var os = Data.Get(rule, "os");
         if (os != null) {
             string name = Data.Str(os, "name");
@@ -88,7 +87,7 @@ sealed class GameRuntime {
 
     void LoadVersions() {
         vanilla = Data.Read(Path.Combine(Data.Game, "versions/1.20.1/1.20.1.json"));
-        forge = Data.Read(Path.Combine(Data.Game, "versions/1.20.1-forge-47.4.26/1.20.1-forge-47.4.26.json"));
+        forge = Data.Read(Path.Combine(Data.Game, "versions/" + Version + "/" + Version + ".json"));
     }
 
     public object[] Libraries() {
@@ -241,12 +240,12 @@ sealed class GameRuntime {
         string main = Data.Str(forge, "mainClass");
         int jvmEnd = args.IndexOf(main) + 1;
         string launchFile = Path.Combine(Data.Root, "launch-jvm.args");
-        File.WriteAllText(launchFile, String.Join(Environment.NewLine, args.Take(jvmEnd).Select(Quote)), new System.Text.UTF8Encoding(false));
+        File.WriteAllText(launchFile, String.Join(Environment.NewLine, args.Take(jvmEnd).Select(Quote)), new UTF8Encoding(false));
         string java = Data.Str(Data.Read(Path.Combine(Data.Root, "java.json")), "path");
         string arguments = WindowsQuote("@" + launchFile) + " " + String.Join(" ", args.Skip(jvmEnd).Select(WindowsQuote));
         var psi = new ProcessStartInfo(java, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Data.Game };
         string logPath = Path.Combine(Data.Root, "game-launch.log");
-        StreamWriter writer = new StreamWriter(logPath, false, new System.Text.UTF8Encoding(false)) { AutoFlush = true };
+        StreamWriter writer = new StreamWriter(logPath, false, new UTF8Encoding(false)) { AutoFlush = true };
         object logLock = new object();
         var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
         DataReceivedEventHandler writeOutput = (s, e) => {
