@@ -13,7 +13,7 @@ internal sealed class ServerStatus
     [DllImport("dnsapi.dll", EntryPoint = "DnsRecordListFree")]
     private static extern void DnsRecordListFree(IntPtr list, int freeType);
 
-    private static void VarInt(Stream s, int n)
+    private static void WriteVarInt(Stream s, int n)
     {
         uint u = (uint)n;
         do
@@ -39,16 +39,16 @@ internal sealed class ServerStatus
         throw new IOException();
     }
 
-    private static void String(Stream s, string text)
+    private static void WriteString(Stream s, string text)
     {
         byte[] b = Encoding.UTF8.GetBytes(text);
-        VarInt(s, b.Length);
+        WriteVarInt(s, b.Length);
         s.Write(b, 0, b.Length);
     }
 
-    private static void Packet(Stream network, byte[] packet)
+    private static void WritePacket(Stream network, byte[] packet)
     {
-        VarInt(network, packet.Length);
+        WriteVarInt(network, packet.Length);
         network.Write(packet, 0, packet.Length);
     }
 
@@ -89,14 +89,14 @@ internal sealed class ServerStatus
                     {
                         using (MemoryStream handshake = new MemoryStream())
                         {
-                            VarInt(handshake, 0);
-                            VarInt(handshake, 763);
-                            String(handshake, host);
+                            WriteVarInt(handshake, 0);
+                            WriteVarInt(handshake, 763);
+                            WriteString(handshake, host);
                             handshake.WriteByte((byte)(port >> 8));
                             handshake.WriteByte((byte)(port & 255));
-                            VarInt(handshake, 1);
-                            Packet(network, handshake.ToArray());
-                            Packet(network, new byte[] { 0 });
+                            WriteVarInt(handshake, 1);
+                            WritePacket(network, handshake.ToArray());
+                            WritePacket(network, new byte[] { 0 });
                             int length = ReadVarInt(network);
                             if (length < 1 || length > 1048576) return "RÉPONSE INVALIDE";
                             byte[] data = new byte[length];
